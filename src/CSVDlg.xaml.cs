@@ -12,20 +12,6 @@ using Microsoft.VisualBasic.FileIO;
 namespace tomoto
 {
     // CSV Dialog for text input
-    public struct CSVParsingOption
-    {
-        public string separator;
-        public Encoding encoding;
-        public bool excludeHeader;
-
-        public CSVParsingOption(string separator, Encoding encoding, bool excludeHeader)
-        {
-            this.separator = separator;
-            this.encoding = encoding;
-            this.excludeHeader = excludeHeader;
-        }
-    }
-
     public partial class CSVDlg : Window
     {
         private string textFilePath;
