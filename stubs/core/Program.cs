@@ -94,6 +94,8 @@ namespace trainer
                 }
             }
 
+            // probability of word w in topic t
+            double Phi(int t, int w) => (nKW[t, w] + Eta) / (nK[t] + V * Eta);
             var p = new double[K];
             for (int it = 1; it <= iters; ++it)
             {
@@ -107,7 +109,7 @@ namespace trainer
                         double sum = 0;
                         for (t = 0; t < K; ++t)
                         {
-                            sum += p[t] = (nDK[d, t] + a[t]) * (nKW[t, w] + Eta) / (nK[t] + V * Eta);
+                            sum += p[t] = (nDK[d, t] + a[t]) * Phi(t, w);
                         }
                         double u = rnd.NextDouble() * sum;
                         t = 0;
@@ -121,16 +123,15 @@ namespace trainer
                 if (model == "dmr")
                 {
                     // each value's alpha follows the topic counts of its documents, keeping the sum K * Alpha
+                    var counts = new double[alpha.Length, K];
+                    for (int d = 0; d < D; ++d)
+                    {
+                        for (int t = 0; t < K; ++t) counts[group[d], t] += nDK[d, t];
+                    }
                     for (int g = 0; g < alpha.Length; ++g)
                     {
-                        var counts = new double[K];
-                        for (int d = 0; d < D; ++d)
-                        {
-                            if (group[d] != g) continue;
-                            for (int t = 0; t < K; ++t) counts[t] += nDK[d, t];
-                        }
-                        double total = counts.Sum();
-                        for (int t = 0; t < K; ++t) alpha[g][t] = K * Alpha * (counts[t] + Alpha) / (total + K * Alpha);
+                        double total = Enumerable.Range(0, K).Sum(t => counts[g, t]);
+                        for (int t = 0; t < K; ++t) alpha[g][t] = K * Alpha * (counts[g, t] + Alpha) / (total + K * Alpha);
                     }
                 }
                 double logLikelihood = 0;
@@ -143,7 +144,7 @@ namespace trainer
                         double pw = 0;
                         for (int t = 0; t < K; ++t)
                         {
-                            pw += (nDK[d, t] + a[t]) / (docs[d].Length + aSum) * (nKW[t, w] + Eta) / (nK[t] + V * Eta);
+                            pw += (nDK[d, t] + a[t]) / (docs[d].Length + aSum) * Phi(t, w);
                         }
                         logLikelihood += Math.Log(pw);
                     }
@@ -153,7 +154,7 @@ namespace trainer
             }
 
             File.WriteAllLines(output + ".word", Enumerable.Range(0, K).SelectMany(t => new[] { "Topic #" + t }.Concat(
-                Enumerable.Range(0, V).OrderByDescending(w => nKW[t, w]).Take(100).Select(w => words[w] + "\t" + Num((nKW[t, w] + Eta) / (nK[t] + V * Eta))))), Encoding.UTF8);
+                Enumerable.Range(0, V).OrderByDescending(w => nKW[t, w]).Take(100).Select(w => words[w] + "\t" + Num(Phi(t, w))))), Encoding.UTF8);
             File.WriteAllLines(output + ".topic", Enumerable.Range(0, D).Select(d => string.Join(" ", docs[d].Select((w, i) => words[w] + "/" + z[d][i]))), Encoding.UTF8);
             var param = new List<string> { "model\t" + model, "k\t" + K, "alpha\t" + Num(Alpha), "eta\t" + Num(Eta), "iterations\t" + iters };
             if (model == "dmr")
