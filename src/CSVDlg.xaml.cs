@@ -40,24 +40,38 @@ namespace tomoto
 
             int colCount = 0;
             var data = new List<string[]>();
-            using (var parser = new TextFieldParser(textFilePath, options.encoding))
+            string error = null;
+            try
             {
-                parser.TextFieldType = FieldType.Delimited;
-                parser.SetDelimiters(options.separator);
+                using (var parser = new TextFieldParser(textFilePath, options.encoding))
+                {
+                    parser.TextFieldType = FieldType.Delimited;
+                    parser.SetDelimiters(options.separator);
 
-                if (options.excludeHeader)
-                {
-                    parser.ReadFields();
-                }
-                for (int i = 0; i < 10 && !parser.EndOfData; i++)
-                {
-                    var fields = parser.ReadFields();
-                    if (fields.Length > colCount)
+                    if (options.excludeHeader)
                     {
-                        colCount = fields.Length;
+                        parser.ReadFields();
                     }
-                    data.Add(fields);
+                    for (int i = 0; i < 10 && !parser.EndOfData; i++)
+                    {
+                        var fields = parser.ReadFields();
+                        if (fields.Length > colCount)
+                        {
+                            colCount = fields.Length;
+                        }
+                        data.Add(fields);
+                    }
                 }
+            }
+            // A separator the parser refuses (none yet, or a line break) or a line it cannot split is
+            // shown as the message, with the rows read before it.
+            catch (ArgumentException e)
+            {
+                error = e.Message;
+            }
+            catch (MalformedLineException e)
+            {
+                error = e.Message;
             }
 
             for (int i = 0; i < colCount; i++)
@@ -80,6 +94,7 @@ namespace tomoto
             }
 
             UpdateTypeColumns();
+            if (error != null) this.TypeDesc.Text = error;
         }
 
         private void UpdateTypeColumns()

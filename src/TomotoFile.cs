@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -148,7 +149,7 @@ namespace tomoto
                         }
                         else
                         {
-                            topics[topics.Count - 1].words.Add(new KeyValuePair<string, double>(ws[0], Double.Parse(ws[1])));
+                            topics[topics.Count - 1].words.Add(new KeyValuePair<string, double>(ws[0], Double.Parse(ws[1], CultureInfo.InvariantCulture)));
                         }
                     }
                 }
@@ -196,10 +197,28 @@ namespace tomoto
             this.modelType = modelType;
         }
 
+        // The types a saved model holds; Load builds no other, so a file cannot make the formatter create one
+        private class SavedTypesBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            private static readonly Type[] savedTypes = { typeof(TomotoFile), typeof(Preprocessor.PpDoc), typeof(string), typeof(int), typeof(float),
+                typeof(List<>), typeof(Dictionary<,>), typeof(KeyValuePair<,>), typeof(Tuple<,,>), EqualityComparer<string>.Default.GetType().GetGenericTypeDefinition() };
+
+            private static bool IsSaved(Type type) => type.IsArray ? IsSaved(type.GetElementType())
+                : type.IsGenericType ? savedTypes.Contains(type.GetGenericTypeDefinition()) && type.GetGenericArguments().All(IsSaved)
+                : savedTypes.Contains(type);
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                var type = Type.GetType(typeName + ", " + assemblyName, true);
+                if (!IsSaved(type)) throw new System.IO.FileFormatException();
+                return type;
+            }
+        }
+
         public static TomotoFile Load(string path, Func<int, TomotoFile, int> callbackProg = null)
         {
-            System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bf = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
-            using (System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open))
+            System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bf = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter() { Binder = new SavedTypesBinder() };
+            using (System.IO.FileStream fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
             {
                 var tmt = (TomotoFile)bf.Deserialize(fs);
                 if (tmt.modelId != TOMOTO_ID) throw new System.IO.FileFormatException();
@@ -380,7 +399,7 @@ namespace tomoto
                         {
                             modelLabelParams[ws[0]] = new Dictionary<string, float[]>();
                         }
-                        modelLabelParams[ws[0]][ws[1]] = ws.Skip(2).Select(s => float.Parse(s)).ToArray();
+                        modelLabelParams[ws[0]][ws[1]] = ws.Skip(2).Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
                     }
                 }
             }

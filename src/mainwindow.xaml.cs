@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
+using System.Globalization;
 using System.Management;
 using System.Windows;
 using System.Windows.Controls;
@@ -69,7 +70,7 @@ namespace tomoto {
 					Match m;
 					if ((m = Regex.Match(e.Data, @"^\(([0-9]+)\) *Perp *: *([-+eE.0-9]*)")).Success) {
 						var iter = Int32.Parse(m.Groups[1].Value);
-						var perp = Double.Parse(m.Groups[2].Value);
+						var perp = Double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
 						PrgProc.Value = iter;
 						curTmt.perpList.Add(new KeyValuePair<int, float>(iter, (float)perp));
 					} else if ((m = Regex.Match(e.Data, @"Topics *: *([0-9]+)")).Success) {
@@ -109,13 +110,20 @@ namespace tomoto {
 				PrgProc.Value = 0.001;
 				TBStatusMsg.Text = statusMsg;
 			}));
-			var result = await Task<int>.Factory.StartNew(work);
+			Exception error = null;
+			try {
+				var result = await Task<int>.Factory.StartNew(work);
+			} catch (Exception e) {
+				// A file that cannot be read or parsed is reported, and nothing after it runs.
+				error = e;
+			}
 			Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() => {
 				PrgProc.Visibility = Visibility.Hidden;
 				PrgProc.Value = 0;
 				TBStatusMsg.Text = "Ready";
+				if (error != null) MessageBox.Show(this, error.Message);
 			}));
-			if (afterFinish != null) afterFinish();
+			if (error == null && afterFinish != null) afterFinish();
 		}
 
 		private void StartTraining(string args, Func<int> success=null) {
@@ -125,8 +133,9 @@ namespace tomoto {
 			TBStatusMsg.Text = "Training...";
 			curProcess = CallProcess(args, (_s, _e) => {
 				// Exited is raised off the UI thread, so the success callback runs there. It may
-				// start LoadTmt, which does its own dispatching.
-				if (curProcess.ExitCode == 0) {
+				// start LoadTmt, which does its own dispatching. The process is taken from the sender,
+				// since it may exit before CallProcess returns and curProcess is set.
+				if (((Process)_s).ExitCode == 0) {
 					success?.Invoke();
 				}
 				Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() => {
@@ -134,7 +143,7 @@ namespace tomoto {
 					PrgProc.Visibility = Visibility.Hidden;
 					PrgProc.Value = 0;
 					TBStatusMsg.Text = "Ready";
-					if (curProcess.ExitCode == 0) {
+					if (((Process)_s).ExitCode == 0) {
 						TBLog.Visibility = Visibility.Hidden;
 					} else {
 						TBLog.Text += "\n= Canceled =\n";
@@ -550,9 +559,9 @@ namespace tomoto {
 			} else {
 				string rt = selectedDoc.rawText;
 				int prev = 0;
-				// Resumes right after the last word shown, so text between batches is not
+				// Resumes right after the text already shown, so text between batches is not
 				// repeated.
-				if (maxWordsShowNum > 0) prev = selectedDoc.words[maxWordsShowNum - 1].start + selectedDoc.words[maxWordsShowNum - 1].length;
+				if (maxWordsShowNum > 0) prev = selectedDoc.words.Take(maxWordsShowNum).Max(w => Math.Min(w.start + w.length, rt.Length));
 				foreach (var w in selectedDoc.words.Skip(maxWordsShowNum).Take(num)) {
 					// A word whose offset lies beyond the raw text is appended by its form, and
 					// the remaining text is emitted once.
@@ -567,10 +576,12 @@ namespace tomoto {
 						if (prev < w.start) {
 							RBDocViewP.Inlines.Add(new Run(rt.Substring(prev, w.start - prev)));
 						}
-						// If words overlap, the slice starts at prev so text is never shown twice.
-						var r = new Run(rt.Substring(w.start > prev ? w.start : prev, w.length)) { Style = (Style)Resources["Topic#" + w.topic], ToolTip = curTmt.Topics[w.topic].label };
+						// If words overlap, the slice starts at prev and ends with the word, so text is never
+						// shown twice and prev never moves back.
+						var from = w.start > prev ? w.start : prev;
+						var r = new Run(rt.Substring(from, Math.Max(w.start + w.length - from, 0))) { Style = (Style)Resources["Topic#" + w.topic], ToolTip = curTmt.Topics[w.topic].label };
 						RBDocViewP.Inlines.Add(r);
-						prev = w.start + w.length;
+						prev = Math.Max(prev, w.start + w.length);
 					}
 				}
 				// After the final batch, the tail of the raw text following the last word is

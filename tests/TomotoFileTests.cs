@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace tomoto
@@ -46,10 +48,21 @@ namespace tomoto
                 Doc("none"),
                 Doc("vehicle", Tuple.Create("car", 2, 3), Tuple.Create("bus", 9, 3)),
             };
-            tmt.UpdateParamFromResult(path + ".param");
-            tmt.Save(path);
+            // the trainer writes its numbers in invariant culture, whatever the user's locale
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            TomotoFile loaded;
+            try
+            {
+                tmt.UpdateParamFromResult(path + ".param");
+                tmt.Save(path);
 
-            var loaded = TomotoFile.Load(path);
+                loaded = TomotoFile.Load(path);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
             loaded.GenerateAutoLabels();
 
             Assert.Equal("2", loaded.modelParams["k"]);
@@ -69,7 +82,13 @@ namespace tomoto
         {
             var path = Path.GetTempFileName();
             new TomotoFile("lda") { modelId = "Other 0.1" }.Save(path);
+            Assert.Throws<FileFormatException>(() => TomotoFile.Load(path));
 
+            // a type that no model holds is refused before it is built
+            using (var fs = new FileStream(path, FileMode.Create))
+            {
+                new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(fs, new Version(1, 0));
+            }
             Assert.Throws<FileFormatException>(() => TomotoFile.Load(path));
         }
     }
