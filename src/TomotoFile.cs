@@ -130,12 +130,12 @@ namespace tomoto
                 using (StreamReader sr = new StreamReader(path, Encoding.UTF8))
                 {
                     string line;
-                    int docCount = 0;
+                    int lineCount = 0;
                     while ((line = sr.ReadLine()) != null)
                     {
                         if (callback != null)
                         {
-                            callback(docCount++);
+                            callback(lineCount++);
                         }
                         line = line.Trim();
                         if (line.Length == 0)
