@@ -131,11 +131,11 @@ namespace tomoto {
 			PrgProc.Visibility = Visibility.Visible;
 			PrgProc.Value = 0.001;
 			TBStatusMsg.Text = "Training...";
-			curProcess = CallProcess(args, (_s, _e) => {
+			curProcess = CallProcess(args, (sender, e) => {
 				// Exited is raised off the UI thread, so the success callback runs there. It may
 				// start LoadTmt, which does its own dispatching. The process is taken from the sender,
 				// since it may exit before CallProcess returns and curProcess is set.
-				if (((Process)_s).ExitCode == 0) {
+				if (((Process)sender).ExitCode == 0) {
 					success?.Invoke();
 				}
 				Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() => {
@@ -143,7 +143,7 @@ namespace tomoto {
 					PrgProc.Visibility = Visibility.Hidden;
 					PrgProc.Value = 0;
 					TBStatusMsg.Text = "Ready";
-					if (((Process)_s).ExitCode == 0) {
+					if (((Process)sender).ExitCode == 0) {
 						TBLog.Visibility = Visibility.Hidden;
 					} else {
 						TBLog.Text += "\n= Canceled =\n";
@@ -347,24 +347,24 @@ namespace tomoto {
 				PCParamStat.Series.Clear();
 				var sum = kv.Value.Sum();
 				var cumSum = 0f;
-				var _topicSet = new HashSet<int>();
+				var etcTopics = new HashSet<int>();
 				foreach (var z in kv.Value.Select((Value, Index) => new { Value, Index}).OrderBy(t => t.Value)) {
 					// A topic joins the "etc." slice while the running sum of the smallest values
 					// stays under a threshold that grows with the share of topics taken. For
 					// example, with 10 topics summing to 1, the first topic must be below 0.6 *
 					// 0.1^1.7 + 0.07, about 0.082.
-					if (cumSum + z.Value >= sum * 0.6f * Math.Pow((float)(_topicSet.Count + 1) / kv.Value.Length, 1.7) + 0.07f) {
+					if (cumSum + z.Value >= sum * 0.6f * Math.Pow((float)(etcTopics.Count + 1) / kv.Value.Length, 1.7) + 0.07f) {
 						break;
 					}
-					_topicSet.Add(z.Index);
+					etcTopics.Add(z.Index);
 					cumSum += z.Value;
 				}
 				// A single grouped topic would just be relabelled "etc.", so it is shown on its
 				// own instead.
-				if (_topicSet.Count == 1) _topicSet.Clear();
+				if (etcTopics.Count == 1) etcTopics.Clear();
 
 				foreach (var z in kv.Value.Select((Value, Index) => new { Value, Index}).OrderByDescending(t => t.Value)) {
-					if (!_topicSet.Contains(z.Index)) {
+					if (!etcTopics.Contains(z.Index)) {
 						PCParamStat.Series.Add(new LiveCharts.Wpf.PieSeries {
 							Title = curTmt.Topics[z.Index].label,
 							Values = new LiveCharts.ChartValues<double> { z.Value },
@@ -373,7 +373,7 @@ namespace tomoto {
 					}
 				}
 
-				if (_topicSet.Count > 0) {
+				if (etcTopics.Count > 0) {
 					PCParamStat.Series.Add(new LiveCharts.Wpf.PieSeries {
 						Title = "etc.",
 						Values = new LiveCharts.ChartValues<double> { cumSum },
@@ -459,7 +459,7 @@ namespace tomoto {
 
 			var savePath = newDlg.savePath;
 			this.Title = "Tomoto - " + savePath;
-			var core = new Func<float, int, int>((proc, total) => {
+			var progress = new Func<float, int, int>((proc, total) => {
 				Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() => {
 					PrgProc.Value = proc;
 					PrgProc.Maximum = total;
@@ -469,7 +469,7 @@ namespace tomoto {
 			if (newDlg.ppItems != null) {
 				Preprocessor pp = null;
 				StartLongWork("Preprocessing...", () => {
-					pp = Preprocessor.Preprocess(newDlg.ppItems, newDlg.ppLang, savePath + ".raw", newDlg.ppSuggest, core);
+					pp = Preprocessor.Preprocess(newDlg.ppItems, newDlg.ppLang, savePath + ".raw", newDlg.ppSuggest, progress);
 					return 0;
 				}, () => {
 					if (!newDlg.ppSuggest) {
