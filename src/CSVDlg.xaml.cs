@@ -185,13 +185,10 @@ namespace tomoto
 
         private void GridPreview_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var cell = this.GridPreview.SelectedCells.FirstOrDefault();
         }
 
         private void GridPreview_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            var cell = this.GridPreview.SelectedCells.FirstOrDefault();
-            var col = cell.Column;
         }
 
         private void BtnCancel_Click(object sender, RoutedEventArgs e)

@@ -77,7 +77,7 @@ namespace tomoto
                     topTopics = new List<Tuple<int, string, double>>();
                     foreach (var pair in counts)
                     {
-                        topTopics.Add(new Tuple<int, string, double>(pair.Key, tmt.GetTopicLabel(pair.Key), (double)pair.Value / (double)words.Count));
+                        topTopics.Add(new Tuple<int, string, double>(pair.Key, tmt.GetTopicLabel(pair.Key), (double)pair.Value / words.Count));
                     }
                 }
             }

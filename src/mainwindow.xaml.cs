@@ -112,7 +112,7 @@ namespace tomoto {
 			}));
 			Exception error = null;
 			try {
-				var result = await Task<int>.Factory.StartNew(work);
+				await Task<int>.Factory.StartNew(work);
 			} catch (Exception e) {
 				// A file that cannot be read or parsed is reported, and nothing after it runs.
 				error = e;
